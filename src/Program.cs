@@ -1,0 +1,55 @@
+using System;
+using System.Collections.ObjectModel;
+
+namespace RxWeakEvents
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            var MyCollection = new ObservableCollection<object>();
+            var MyClass = new PropertyExampleClass();
+
+            //Create Some Subscribers
+            var WeakSubscriber = new StrongSubscriber();
+
+            WeakSubscriber.Subscribe(MyCollection);
+
+            var PropertySubscriber = new PropertySubscriber();
+
+            PropertySubscriber.Subscribe(MyClass);
+
+            MyClass.Name = "Something else";
+
+
+            // Variable names are swapped against their types: this one holds a WeakSubscriber, the
+            // earlier one a StrongSubscriber.
+            var StrongSubscriber = new WeakSubscriber();
+
+            StrongSubscriber.Subscribe(MyCollection);
+
+            // Both collection subscribers are still alive here, so both handlers run.
+            MyCollection.Add(new object());
+
+            //Clear Reference to strong subscriber
+            WeakSubscriber = null;
+            StrongSubscriber = null;
+
+
+            // After the collection the weak subscriber's delegate can be gone, so the next Add
+            // finds a dead reference and that subscription disposes itself.
+            GC.Collect();
+            Console.WriteLine("Full collection completed");
+
+            //Raises Event for Strong and weak collection
+            MyCollection.Add(new object());
+
+
+            Console.Read();
+        }
+
+
+
+
+    }
+}
