@@ -109,13 +109,7 @@ namespace RxWeakEvents.Tests
             Live.SubscribeWeakly(OnNext);
             SubscribeWithDroppedDelegate(Dropped, Received);
 
-            CollectGarbage();
-            Live.OnNext("live");
-            Dropped.OnNext("dropped");
-
-            Assert.Equal(new[] { "live" }, Received);
-            Assert.True(Live.HasObservers);
-            Assert.False(Dropped.HasObservers);
+            AssertOnlyLiveSubscriptionReceives(Live, Dropped, Received);
             GC.KeepAlive(OnNext);
         }
 
@@ -130,13 +124,7 @@ namespace RxWeakEvents.Tests
             Live.SubscribeWeakly(WeakClass, OnNext);
             SubscribeWithDroppedClass(Dropped, OnNext);
 
-            CollectGarbage();
-            Live.OnNext("live");
-            Dropped.OnNext("dropped");
-
-            Assert.Equal(new[] { "live" }, Received);
-            Assert.True(Live.HasObservers);
-            Assert.False(Dropped.HasObservers);
+            AssertOnlyLiveSubscriptionReceives(Live, Dropped, Received);
             GC.KeepAlive(WeakClass);
             GC.KeepAlive(OnNext);
         }
@@ -153,10 +141,16 @@ namespace RxWeakEvents.Tests
             Source.SubscribeWeakly(new object(), OnNext);
         }
 
-        private static void CollectGarbage()
+        private static void AssertOnlyLiveSubscriptionReceives(Subject<string> Live, Subject<string> Dropped, List<string> Received)
         {
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Live.OnNext("live");
+            Dropped.OnNext("dropped");
+
+            Assert.Equal(new[] { "live" }, Received);
+            Assert.True(Live.HasObservers);
+            Assert.False(Dropped.HasObservers);
         }
     }
 }
