@@ -1,10 +1,14 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Runtime.CompilerServices;
 
 namespace RxWeakEvents
 {
     class Program
     {
+        // Optimized even in a Debug run (with Optimize in the build file), so no hidden JIT temporary
+        // keeps the dropped WeakSubscriber alive through GC.Collect.
+        [MethodImpl(MethodImplOptions.AggressiveOptimization)]
         static void Main(string[] args)
         {
             var MyCollection = new ObservableCollection<object>();
@@ -36,7 +40,7 @@ namespace RxWeakEvents
             StrongSubscriber = null;
 
 
-            // After the collection the weak subscriber's delegate can be gone, so the next Add
+            // After the collection the weak subscriber can be gone, so the next Add
             // finds a dead reference and that subscription disposes itself.
             GC.Collect();
             Console.WriteLine("Full collection completed");

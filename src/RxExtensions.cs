@@ -87,24 +87,26 @@ namespace RxWeakEvents
         /// <typeparam name="TEventPattern">event type - this will typically be EventPattern of some existing .NET type</typeparam>
         /// <typeparam name="TEvent">Target type for the subscription</typeparam>
         private static IDisposable InternalSubscribeWeakly<TEventPattern, TEvent>(this IObservable<TEventPattern> observable, TEvent Weak_onNext, Action<TEvent, TEventPattern> onNext)
-            where TEvent : class
+            where TEvent : Delegate
         {
             // A delegate to an instance method would hold its target strongly inside the
             // subscription and defeat the weak reference.
             if (onNext.Target != null)
                 throw new ArgumentException("onNext must refer to a static method, or else the subscription will still hold a strong reference to target");
 
-            // Only this weak reference points at Weak_onNext, so once the caller drops it the
-            // delegate and its target can be collected.
-            var Weak_onNextReferance = new WeakReference(Weak_onNext);
+            // Only the delegate's target is held, weakly, and the delegate is rebuilt from it for each
+            // event, so the subscription lasts as long as that target, not as the passed delegate.
+            var Weak_onNextReferance = new WeakReference(Weak_onNext.Target);
+            var Method = Weak_onNext.Method;
+            var IsStatic = Weak_onNext.Target == null;
             IDisposable subscription = null;
             // The lambda captures subscription by variable, so it sees the value assigned after
             // Subscribe returns.
             subscription = observable.Subscribe(item =>
             {
-                var reffedobject = Weak_onNextReferance.Target as TEvent;
-                if (reffedobject != null)
-                    onNext(reffedobject, item);
+                var reffedobject = Weak_onNextReferance.Target;
+                if (reffedobject != null || IsStatic)
+                    onNext((TEvent)Delegate.CreateDelegate(typeof(TEvent), reffedobject, Method), item);
                 else
                     subscription.Dispose();
             });
@@ -147,7 +149,7 @@ namespace RxWeakEvents
         /// <typeparam name="TEventPattern">event type - this will typically be EventPattern of some existing .NET type</typeparam>
         /// <typeparam name="TEvent">Target type for the subscription</typeparam>
         private static IDisposable InternalSubscribeWeaklyToClass<TEventPattern, TEvent, TClass>(this IObservable<TEventPattern> observable, TEvent Weak_onNext, TClass WeakClass, Action<TEvent, TEventPattern> onNext)
-            where TEvent : class
+            where TEvent : Delegate
             where TClass : class
         {
 
@@ -157,19 +159,21 @@ namespace RxWeakEvents
 
             var WeakClassReference = new WeakReference(WeakClass);
 
-            var Weak_onNextReferance = new WeakReference(Weak_onNext);
+            var Weak_onNextReferance = new WeakReference(Weak_onNext.Target);
+            var Method = Weak_onNext.Method;
+            var IsStatic = Weak_onNext.Target == null;
             IDisposable subscription = null;
             subscription = observable.Subscribe(item =>
             {
 
                 var reffedobject = WeakClassReference.Target as TClass;
-                var Weak_onNextReferance_Object = Weak_onNextReferance.Target as TEvent;
+                var Weak_onNextReferance_Object = Weak_onNextReferance.Target;
 
 
-                // Events pass only while both the class and the delegate are alive; if either has
-                // been collected the next event disposes the subscription.
-                if (reffedobject != null && Weak_onNextReferance_Object != null)
-                    onNext(Weak_onNextReferance_Object, item);
+                // Events pass only while both the class and the delegate's target are alive; if
+                // either has been collected the next event disposes the subscription.
+                if (reffedobject != null && (Weak_onNextReferance_Object != null || IsStatic))
+                    onNext((TEvent)Delegate.CreateDelegate(typeof(TEvent), Weak_onNextReferance_Object, Method), item);
                 else
                     subscription.Dispose();
             });

@@ -6,8 +6,8 @@ namespace RxWeakEvents
     {
         public void Subscribe(System.Collections.ObjectModel.ObservableCollection<object> collection)
         {
-            // The subscription holds the delegate only weakly, so this subscriber can be collected
-            // and its subscription then ends on the next event.
+            // The subscription holds this subscriber only weakly, so it can be collected and its
+            // subscription then ends on the next event.
             collection.ObserveOn().SubscribeWeakly(HandleEvent);
         }
 

@@ -100,17 +100,15 @@ namespace RxWeakEvents.Tests
         }
 
         [Fact]
-        public void WeakSubscriptionEndsOnceTheDelegateIsCollected()
+        public void WeakSubscriptionEndsOnceTheTargetIsCollected()
         {
             var Received = new List<string>();
             var Live = new Subject<string>();
             var Dropped = new Subject<string>();
-            Action<string> OnNext = Received.Add;
-            Live.SubscribeWeakly(OnNext);
-            SubscribeWithDroppedDelegate(Dropped, Received);
+            SubscribeWithDroppedDelegate(Live, Received);
+            SubscribeWithDroppedTarget(Dropped);
 
             AssertOnlyLiveSubscriptionReceives(Live, Dropped, Received);
-            GC.KeepAlive(OnNext);
         }
 
         [Fact]
@@ -121,7 +119,7 @@ namespace RxWeakEvents.Tests
             var Dropped = new Subject<string>();
             var WeakClass = new object();
             Action<string> OnNext = Received.Add;
-            Live.SubscribeWeakly(WeakClass, OnNext);
+            SubscribeWithDroppedDelegate(Live, WeakClass, Received);
             SubscribeWithDroppedClass(Dropped, OnNext);
 
             AssertOnlyLiveSubscriptionReceives(Live, Dropped, Received);
@@ -133,6 +131,18 @@ namespace RxWeakEvents.Tests
         private static void SubscribeWithDroppedDelegate(Subject<string> Source, List<string> Received)
         {
             Source.SubscribeWeakly<string>(Received.Add);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SubscribeWithDroppedDelegate(Subject<string> Source, object WeakClass, List<string> Received)
+        {
+            Source.SubscribeWeakly(WeakClass, Received.Add);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SubscribeWithDroppedTarget(Subject<string> Source)
+        {
+            Source.SubscribeWeakly<string>(new List<string>().Add);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
