@@ -15,9 +15,9 @@ namespace RxWeakEvents
             var MyClass = new PropertyExampleClass();
 
             //Create Some Subscribers
-            var WeakSubscriber = new StrongSubscriber();
+            var StrongSubscriber = new StrongSubscriber();
 
-            WeakSubscriber.Subscribe(MyCollection);
+            StrongSubscriber.Subscribe(MyCollection);
 
             var PropertySubscriber = new PropertySubscriber();
 
@@ -26,18 +26,16 @@ namespace RxWeakEvents
             MyClass.Name = "Something else";
 
 
-            // Variable names are swapped against their types: this one holds a WeakSubscriber, the
-            // earlier one a StrongSubscriber.
-            var StrongSubscriber = new WeakSubscriber();
+            var WeakSubscriber = new WeakSubscriber();
 
-            StrongSubscriber.Subscribe(MyCollection);
+            WeakSubscriber.Subscribe(MyCollection);
 
             // Both collection subscribers are still alive here, so both handlers run.
             MyCollection.Add(new object());
 
             //Clear Reference to strong subscriber
-            WeakSubscriber = null;
             StrongSubscriber = null;
+            WeakSubscriber = null;
 
 
             // After the collection the weak subscriber can be gone, so the next Add
