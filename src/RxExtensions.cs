@@ -19,7 +19,7 @@ namespace RxWeakEvents
         {
 
             return Observable.FromEventPattern<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(
-            handler => (NotifyCollectionChangedEventHandler)((sender, e) => handler(sender, e)),
+            handler => (sender, e) => handler(sender, e),
                handler => collection.CollectionChanged += handler,
                handler => collection.CollectionChanged -= handler);
         }
