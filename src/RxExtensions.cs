@@ -24,7 +24,7 @@ namespace RxWeakEvents
                handler => collection.CollectionChanged -= handler);
         }
 
-        public static IObservable<EventPattern<PropertyChangedEventArgs>> ObserveOn<TSource, TProperty>(this TSource collection, Expression<Func<TSource, TProperty>> propertyExpr)
+        public static IObservable<EventPattern<PropertyChangedEventArgs>> ObserveOn<TSource, TProperty>(this TSource source, Expression<Func<TSource, TProperty>> propertyExpr)
            where TSource : INotifyPropertyChanged
         {
 
@@ -47,8 +47,8 @@ namespace RxWeakEvents
 
             return Observable
                 .FromEventPattern<PropertyChangedEventHandler, PropertyChangedEventArgs>(conversion,
-                        handler => collection.PropertyChanged += handler,
-                        handler => collection.PropertyChanged -= handler)
+                        handler => source.PropertyChanged += handler,
+                        handler => source.PropertyChanged -= handler)
                 .Where(evt => evt.EventArgs.PropertyName == propertyName);
         }
 
